@@ -337,3 +337,17 @@ internal sealed class LauncherForm : Form
         public override string ToString() => Release.Manifest.Version;
     }
 }
+
+internal static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        Application.EnableVisualStyles();
+        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ElteRix Launcher");
+        var at = Array.IndexOf(args, "--smoke-report");
+        var report = at >= 0 && at + 1 < args.Length ? args[at + 1] : null;
+        try { Application.Run(new LauncherForm(new InstallStore(root), report)); }
+        catch (InvalidDataException error) { MessageBox.Show(error.Message, "ElteRix Launcher"); }
+    }
+}
