@@ -59,7 +59,8 @@ public sealed class GitHubStub : IDisposable
             Json(response, 200, releases.Take(count).Select(release => release.Metadata));
             return;
         }
-        var asset = releases.SelectMany(release => release.Files).FirstOrDefault(file => Id(file) == long.Parse(route.Groups[4].Value));
+        var id = long.Parse(route.Groups[4].Value);
+        var asset = releases.SelectMany(release => release.Files).FirstOrDefault(file => Id(file) == id);
         if (asset is null) { Json(response, 404, new { message = "Not Found" }); return; }
         response.ContentType = "application/octet-stream";
         response.ContentLength64 = new FileInfo(asset).Length;
