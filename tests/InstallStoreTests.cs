@@ -12,6 +12,10 @@ public class InstallStoreTests
         Assert.Equal("0.1.0", current.Manifest.Version);
         Assert.True(File.Exists(current.Executable));
         Assert.Null(store.Previous());
+        File.Delete(Path.ChangeExtension(current.Executable, ".pck"));
+        Assert.Throws<InvalidDataException>(() => store.Current());
+        store.Install(archive, manifest);
+        Assert.Equal("0.1.0", store.Current()!.Manifest.Version);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 
 namespace Elterix.Launcher.Tests;
 
@@ -15,6 +16,33 @@ public class LauncherTests
         Assert.Equal(0, launcher.ExitCode);
         Assert.Contains("\"completeNotesUx\": true", File.ReadAllText(Path.Combine(folder, "report.json")));
         Assert.True(File.Exists(Path.Combine(folder, "launcher-main.png")) && File.Exists(Path.Combine(folder, "launcher-notes.png")));
+    }
+
+    [Fact]
+    public void KeyDialogCancelledDuringValidationSavesNoKey()
+    {
+        var root = Fixture.Folder();
+        var (stub, config) = Fixture.GitHub(Fixture.Folder());
+        config.Repository = "tests/" + Guid.NewGuid().ToString("N");
+        JsonFiles.WriteAtomic(Path.Combine(root, "config.json"), config);
+        using var _ = stub;
+        using var form = new LauncherForm(new InstallStore(root), null);
+        Button? validate = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Text == "Enter Beta Key") is not { } dialog) return;
+            timer.Stop();
+            dialog.Controls.OfType<TextBox>().Single().Text = Fixture.Key;
+            validate = (Button)dialog.AcceptButton;
+            validate.PerformClick();
+            ((Button)dialog.CancelButton).PerformClick();
+        };
+        timer.Start();
+        typeof(LauncherForm).GetMethod("EnterKey", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, null);
+        for (var wait = Stopwatch.StartNew(); validate?.Enabled != true && wait.ElapsedMilliseconds < 10_000; Thread.Sleep(10)) Application.DoEvents();
+        Assert.True(validate?.Enabled);
+        Assert.Null(Credentials.Read(config.Repository));
     }
 
     [Fact]

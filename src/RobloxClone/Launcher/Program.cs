@@ -253,6 +253,7 @@ internal sealed class LauncherForm : Form
             {
                 using var api = new GitHubUpdates(config, text.Text.Trim());
                 await api.ValidateCredential(lifetime.Token);
+                if (dialog.DialogResult == DialogResult.Cancel) return;
                 Credentials.Save(config.Repository, text.Text.Trim()); credential = text.Text.Trim(); credentialValid = true; text.Clear();
                 dialog.DialogResult = DialogResult.OK; dialog.Close();
             }

@@ -147,6 +147,7 @@ internal sealed class InstallStore
             ValidateGame(staging, manifest);
             JsonFiles.WriteAtomic(Path.Combine(staging, "install-manifest.json"), manifest);
             var state = State();
+            if (Directory.Exists(destination)) try { Load(id); } catch { Directory.Delete(destination, true); }
             if (Directory.Exists(destination)) { if (Load(id)!.Manifest.Sha256 != manifest.Sha256) throw new InvalidDataException("Installed version conflicts with this download."); }
             else Directory.Move(staging, destination);
             if (state?.Current != id) JsonFiles.WriteAtomic(Pointer, new ActiveInstall(id, state?.Current));
