@@ -100,7 +100,7 @@ internal sealed class LauncherForm : Form
         notes.Click += (_, _) => { notesPanel.Visible = !notesPanel.Visible; if (notesPanel.Visible) FillNotes(); };
         close.Click += (_, _) => notesPanel.Visible = false;
         selector.SelectedIndexChanged += (_, _) => ShowNotes();
-        body.LinkClicked += (_, event_) => LauncherStyle.Browser(event_.LinkText ?? "");
+        body.LinkClicked += (_, link) => LauncherStyle.Browser(link.LinkText ?? "");
         noteLink.Click += (_, _) => { if (selector.SelectedItem is ReleaseItem item) LauncherStyle.Browser(item.Release.HtmlUrl); };
         settings.Click += (_, _) => Settings();
         key.Click += async (_, _) => await EnterKey();
