@@ -25,7 +25,7 @@ internal sealed record ReleaseManifest
         if (Schema != 1 || Channel != "playtest" ||
             !Regex.IsMatch(Version, @"\A[0-9A-Za-z][0-9A-Za-z._-]{0,119}\z") ||
             !Regex.IsMatch(Commit, @"\A[0-9a-fA-F]{40}\z") ||
-            !Regex.IsMatch(Sha256, @"\A[0-9a-fA-F]{64}\z") || BuildNumber <= 0 || ByteSize <= 0 || ByteSize > 1024L * 1024 * 1024 ||
+            !Regex.IsMatch(Sha256, @"\A[0-9a-fA-F]{64}\z") || BuildNumber <= 0 || ByteSize <= 0 || ByteSize > InstallStore.MaxExpandedBytes ||
             AssetName != "Elterix-Windows.zip")
             throw new InvalidDataException("The release manifest is invalid. Ask the developer to rebuild it.");
         InstallStore.SafeRelative(Executable);

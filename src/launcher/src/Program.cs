@@ -192,7 +192,7 @@ internal sealed class LauncherForm : Form
         if (GameRunning) throw new InvalidOperationException("Close the game before updating.");
         var release = offered ?? throw new InvalidOperationException("Check for updates first.");
         var available = new DriveInfo(Path.GetPathRoot(store.Root)!).AvailableFreeSpace;
-        if (available < release.Manifest.ByteSize + 1024L * 1024 * 1024)
+        if (available < release.Manifest.ByteSize + InstallStore.MaxExpandedBytes)
             throw new IOException("Insufficient disk space.");
         var archive = Path.Combine(store.Downloads, Guid.NewGuid().ToString("N") + ".zip");
         try
